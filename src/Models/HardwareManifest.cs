@@ -24,6 +24,14 @@ public sealed class HardwareManifest
     [JsonPropertyName("probe_errors")]         public List<string> ProbeErrors { get; set; } = new();
 }
 
+public sealed class SystemInfo
+{
+    [JsonPropertyName("manufacturer")] public string? Manufacturer { get; set; }
+    [JsonPropertyName("model")]        public string? Model { get; set; }
+    [JsonPropertyName("os")]           public string? Os { get; set; }
+    [JsonPropertyName("chassis")]      public string? Chassis { get; set; }
+}
+
 public sealed class Components
 {
     /// <summary>

@@ -45,3 +45,9 @@ public sealed class QuoteResponse
     public bool BrowserFlow => string.Equals(FlowMode, "browser",
                                               System.StringComparison.OrdinalIgnoreCase);
 }
+
+public sealed class BreakdownItem
+{
+    [JsonPropertyName("label")]  public string? Label { get; set; }
+    [JsonPropertyName("amount")] public decimal Amount { get; set; }
+}

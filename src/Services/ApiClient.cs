@@ -21,7 +21,7 @@ public sealed class ApiClient
     {
         // One client per instance with a 30-second timeout; a timeout surfaces as a cancellation
         // exception from the calls that don't catch.
-        _http = new HttpClient { BaseAddress = new Uri("https://api.jaldaza.com"), Timeout = TimeSpan.FromSeconds(30) };
+        _http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("JALDAZA_API_URL") ?? "https://api.jaldaza.com"), Timeout = TimeSpan.FromSeconds(30) };
         _http.DefaultRequestHeaders.Add("X-CFP-Site", "jaldaza");
         _http.DefaultRequestHeaders.Add("User-Agent", "JaldaZa/1.5.7");
         _http.DefaultRequestHeaders.Add("X-CFP-Install", PackageIdentity.InstallSource);
