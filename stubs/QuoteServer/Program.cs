@@ -12,7 +12,7 @@ public static class Program
 {
     private const decimal PerCpuCore = 12m, PerGpuVramGb = 25m, PerRamGb = 2m, PerSsdGb = 0.06m, PerHddGb = 0.02m;
     private const decimal OfferShare = 0.6m;
-    private const double Gb = 1024d * 1024 * 1024;
+    private const decimal Gb = 1024m * 1024 * 1024;
 
     /// <summary>The codes sent so far, keyed by e-mail address or phone number; the latest wins.</summary>
     public static readonly ConcurrentDictionary<string, string> Outbox = new();
@@ -52,11 +52,11 @@ public static class Program
             void Price(string label, decimal amount) => breakdown.Add(new Item(label, Math.Round(amount, 2)));
             Price("CPU " + cpu["raw"], ((int?)cpu["cores"] ?? 0) * PerCpuCore);
             foreach (var g in parts["gpu"]?.AsArray() ?? new JsonArray())
-                if ((long?)g?["vram_bytes"] is > 0 and var vram) Price("GPU " + g["raw"], (decimal)(vram / Gb) * PerGpuVramGb);
+                if ((long?)g?["vram_bytes"] > 0) Price("GPU " + g!["raw"], Gigabytes(g["vram_bytes"]) * PerGpuVramGb);
             foreach (var r in parts["ram"]?.AsArray() ?? new JsonArray())
-                Price("RAM " + (r?["part_number"] ?? r?["raw"]), (decimal)((long?)r?["capacity_bytes"] ?? 0) / (decimal)Gb * PerRamGb);
+                Price("RAM " + (r?["part_number"] ?? r?["raw"]), Gigabytes(r?["capacity_bytes"]) * PerRamGb);
             foreach (var d in parts["storage"]?.AsArray() ?? new JsonArray())
-                Price("Storage " + d?["raw"], (decimal)((long?)d?["size_bytes"] ?? 0) / (decimal)Gb *
+                Price("Storage " + d?["raw"], Gigabytes(d?["size_bytes"]) *
                       ((string?)d?["media"] == "SSD" ? PerSsdGb : PerHddGb));
             var total = breakdown.Sum(b => b.amount);
 
@@ -132,6 +132,8 @@ public static class Program
 
         return app;
     }
+
+    private static decimal Gigabytes(JsonNode? bytes) => ((long?)bytes ?? 0) / Gb;
 
     /// <summary>Makes a 6-digit code and "sends" it: printed to the console and kept in Outbox.</summary>
     private static string Send(string to)
