@@ -50,7 +50,7 @@ public partial class App : Application
         {
             Directory.CreateDirectory(Path.GetDirectoryName(CrashLogPath)!);
             File.AppendAllText(CrashLogPath,
-                $"\n===== {DateTime.Now:yyyy-MM-dd HH:mm:ss} [{source}] v{"1.5.7"} =====\n{ex}\n");
+                $"\n===== {DateTime.Now:yyyy-MM-dd HH:mm:ss} [{source}] v{AppConfig.AppVersion} =====\n{ex}\n");
         }
         catch { }
     }
@@ -144,7 +144,7 @@ public partial class App : Application
     {
         foreach (var a in args)
         {
-            if (!a.StartsWith("jaldaza://", StringComparison.OrdinalIgnoreCase)) continue;
+            if (!a.StartsWith(AppConfig.UrlProtocol + "://", StringComparison.OrdinalIgnoreCase)) continue;
             try
             {
                 // A malformed link throws here and is skipped, moving on to the next argument.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using JaldaZa.Services;
 
 namespace JaldaZa.Models;
 
@@ -9,11 +10,7 @@ namespace JaldaZa.Models;
 /// </summary>
 public sealed class HardwareManifest
 {
-    /// <summary>
-    /// Defaults to the same text as AppConfig.AppVersion, but nothing links the two, so a version
-    /// bump has to change both.
-    /// </summary>
-    [JsonPropertyName("app_version")]          public string AppVersion { get; set; } = "1.5.7";
+    [JsonPropertyName("app_version")]          public string AppVersion { get; set; } = AppConfig.AppVersion;
     [JsonPropertyName("machine_fingerprint")]  public string MachineFingerprint { get; set; } = "";
     [JsonPropertyName("system")]               public SystemInfo System { get; set; } = new();
     [JsonPropertyName("components")]           public Components Components { get; set; } = new();

@@ -22,8 +22,8 @@ public sealed class ApiClient
         // One client per instance with a 30-second timeout; a timeout surfaces as a cancellation
         // exception from the calls that don't catch.
         _http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("JALDAZA_API_URL") ?? "https://api.jaldaza.com"), Timeout = TimeSpan.FromSeconds(30) };
-        _http.DefaultRequestHeaders.Add("X-CFP-Site", "jaldaza");
-        _http.DefaultRequestHeaders.Add("User-Agent", "JaldaZa/1.5.7");
+        _http.DefaultRequestHeaders.Add("X-CFP-Site", AppConfig.SiteCode);
+        _http.DefaultRequestHeaders.Add("User-Agent", "JaldaZa/" + AppConfig.AppVersion);
         _http.DefaultRequestHeaders.Add("X-CFP-Install", PackageIdentity.InstallSource);
     }
 
@@ -126,7 +126,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var resp = await _http.GetAsync("/public/jaldaza/state?site=jaldaza&fingerprint=" + Uri.EscapeDataString(fingerprint), ct);
+            using var resp = await _http.GetAsync("/public/jaldaza/state?site=" + AppConfig.SiteCode + "&fingerprint=" + Uri.EscapeDataString(fingerprint), ct);
             if (!resp.IsSuccessStatusCode) return null;
             return Deserialize<StateResponse>(await resp.Content.ReadAsStringAsync(ct));
         }
