@@ -35,7 +35,7 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
             LogCrash("appdomain", args.ExceptionObject as Exception);
 
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) =>
+        TaskScheduler.UnobservedTaskException += (_, args) =>
         {
             LogCrash("task", args.Exception);
             // Marking it observed stops the runtime from treating the faulted task as fatal.
@@ -87,14 +87,13 @@ public partial class App : Application
         EnsureDesktopShortcut();
 
         // Deep link: jaldaza://go?token=...
-        var deepToken = ExtractDeepLinkToken(e.Args);
-        new MainWindow(deepToken).Show();
+        new MainWindow(ExtractDeepLinkToken(e.Args)).Show();
     }
 
     // Creates (or repairs) a Desktop shortcut to the running executable. Skipped for MSIX installs.
     private static void EnsureDesktopShortcut()
     {
-        if (JaldaZa.Services.PackageIdentity.IsPackaged) return;
+        if (PackageIdentity.IsPackaged) return;
         try
         {
             var exe = Environment.ProcessPath;
@@ -132,7 +131,7 @@ public partial class App : Application
             var manifest = HardwareReader.Read(null);
             result["manifest"] = manifest;
             var api = new ApiClient();
-            result["quote"] = await api.QuoteAsync(manifest, null, null, null, null, null, null, default);
+            result["quote"] = await api.QuoteAsync(manifest, null, null);
         }
         catch (Exception ex) { result["error"] = ex.Message; }
         // The file is always written, holding either the manifest and quote or just the error

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using JaldaZa.Models;
 
@@ -143,9 +144,9 @@ public static class HardwareReader
     private static readonly string[] GpuVendorIds = { "10DE", "1002", "8086" };
 
     /// <summary>Parses VEN_xxxx&amp;DEV_xxxx[&amp;SUBSYS_xxxxxxxx] out of a PNPDeviceID.</summary>
-    private static readonly System.Text.RegularExpressions.Regex PciIdRe = new(
+    private static readonly Regex PciIdRe = new(
         @"VEN_(?<ven>[0-9A-Fa-f]{4})&DEV_(?<dev>[0-9A-Fa-f]{4})(&SUBSYS_(?<sub>[0-9A-Fa-f]{8}))?",
-        System.Text.RegularExpressions.RegexOptions.Compiled);
+        RegexOptions.Compiled);
 
     /// <summary>
     /// Every installed GPU, merged by PNPDeviceID from three sources:
@@ -270,7 +271,7 @@ public static class HardwareReader
             // value falls through to AdapterRAM.
             if (real.HasValue && real.Value > 0) return real;
         }
-        return long.TryParse(g["AdapterRAM"]?.ToString(), out var v) && v > 0 ? (long?)v : null;
+        return long.TryParse(g["AdapterRAM"]?.ToString(), out var v) && v > 0 ? v : null;
     }
 
     private static long? ReadVramFromRegistry(string pnpDeviceId)

@@ -20,7 +20,7 @@ public static class PackageIdentity
         // Calling with a zero length and a null buffer returns the no-package error when
         // unpackaged, and a buffer-size error when packaged; any code other than 15700 counts as
         // packaged.
-        try { int l = 0; return GetCurrentPackageFullName(ref l, null) != APPMODEL_ERROR_NO_PACKAGE; }
+        try { int length = 0; return GetCurrentPackageFullName(ref length, null) != APPMODEL_ERROR_NO_PACKAGE; }
         catch { return false; }   // can't even P/Invoke -> treat as unpackaged, never crash bootstrap
     }
 
