@@ -217,8 +217,8 @@ public static class HardwareReader
             // The doubled backslash escaping produces LIKE 'PCI\\VEN_10DE%' in WQL, where a
             // backslash must itself be escaped.
             TryEach(
-                "SELECT Name, PNPDeviceID, PNPClass, Service, ConfigManagerErrorCode FROM Win32_PnPEntity\n" +
-                "                       WHERE PNPDeviceID LIKE 'PCI\\\\VEN_" + ven + "%'",
+                "SELECT Name, PNPDeviceID, PNPClass, Service, ConfigManagerErrorCode FROM Win32_PnPEntity " +
+                "WHERE PNPDeviceID LIKE 'PCI\\\\VEN_" + ven + "%'",
                 o => {
                     var pnp = Str(o, "PNPDeviceID");
                     // Devices already found by an earlier source are skipped here instead of being
@@ -346,7 +346,7 @@ public static class HardwareReader
 
     private static List<StorageDrive> ReadStorage()
     {
-        var dict = new List<StorageDrive>();
+        var drives = new List<StorageDrive>();
 
         // Microsoft Storage provider first: real MediaType + BusType; removable buses are skipped.
         try
@@ -363,7 +363,7 @@ public static class HardwareReader
                 {
                     "3" => "HDD", "4" => "SSD", _ => null,
                 };
-                dict.Add(new StorageDrive
+                drives.Add(new StorageDrive
                 {
                     Raw = Str(o, "FriendlyName"),
                     SizeBytes = size,
@@ -375,7 +375,7 @@ public static class HardwareReader
         catch { /* storage provider unavailable — fall back to Win32_DiskDrive */ }
         // The fallback runs only when the storage provider threw or produced no usable drive, so
         // the two sources are never mixed. Fallback drives have no Media or Bus.
-        if (dict.Count > 0) return dict;
+        if (drives.Count > 0) return drives;
 
         // Fallback when MSFT storage returned nothing: Win32_DiskDrive MediaType is text
         // ("Fixed hard disk media", "Removable Media", …); exclusions are MediaType/Interface.
@@ -388,9 +388,9 @@ public static class HardwareReader
             if (string.Equals(iface, "USB", StringComparison.OrdinalIgnoreCase)) continue;
             var media = Str(o, "MediaType");
             if (media != null && media.IndexOf("Removable", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-            dict.Add(new StorageDrive { Raw = Str(o, "Model"), SizeBytes = size });
+            drives.Add(new StorageDrive { Raw = Str(o, "Model"), SizeBytes = size });
         }
-        return dict;
+        return drives;
     }
 
     // ---- Motherboard ----------------------------------------------------
