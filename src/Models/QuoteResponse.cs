@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
@@ -26,7 +27,7 @@ public sealed class QuoteResponse
     [JsonPropertyName("currency")]     public string? Currency { get; set; }
     [JsonPropertyName("confidence")]   public string? Confidence { get; set; }
     /// <summary>True when the confidence is "firm".</summary>
-    public bool IsFirm => string.Equals(Confidence, "firm", System.StringComparison.OrdinalIgnoreCase);
+    public bool IsFirm => string.Equals(Confidence, "firm", StringComparison.OrdinalIgnoreCase);
 
     [JsonPropertyName("total_sell")]  public decimal TotalSell { get; set; }
     /// <summary>
@@ -43,7 +44,7 @@ public sealed class QuoteResponse
 
     /// <summary>True when the server selected browser-flow checkout.</summary>
     public bool BrowserFlow => string.Equals(FlowMode, "browser",
-                                              System.StringComparison.OrdinalIgnoreCase);
+                                              StringComparison.OrdinalIgnoreCase);
 }
 
 public sealed class BreakdownItem
