@@ -18,7 +18,7 @@ public partial class App : Application
         {
             LogCrash("dispatcher", args.Exception);
             // Without this the exception would end the process after logging.
-            args.Handled = true; // keep the app alive
+            args.Handled = true; // keep the app alive while a window is open
             // Showing the box can itself throw, for example during shutdown, so failures here are
             // swallowed.
             try
@@ -29,6 +29,8 @@ public partial class App : Application
                                 "JaldaZa", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch { }
+            // With no window open (a failed headless run) nothing else would end the process.
+            if (Windows.Count == 0) Shutdown(1);
         };
 
         // This event cannot keep the process alive; it only records the crash before termination.
