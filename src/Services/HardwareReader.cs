@@ -50,13 +50,15 @@ public static class HardwareReader
     }
 
     /// <summary>
-    /// Lazy iterator: the searcher is disposed only when enumeration ends or the caller breaks out,
-    /// so callers that break after the first row still release it.
+    /// Lazy iterator: the searcher, its results and each row are disposed when enumeration moves on,
+    /// ends or the caller breaks out, so callers that break after the first row still release them.
     /// </summary>
     private static IEnumerable<ManagementObject> Query(string wql, string scope = @"root\CIMV2")
     {
         using var searcher = new ManagementObjectSearcher(scope, wql);
-        foreach (ManagementObject o in searcher.Get()) yield return o;
+        using var results = searcher.Get();
+        foreach (ManagementObject o in results)
+            using (o) yield return o;
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public sealed class ManagementObjectSearcher : IDisposable
 
     public ManagementObjectSearcher(string scope, string query) => _query = query;
 
-    public IEnumerable<ManagementObject> Get()
+    public ManagementObjectCollection Get()
     {
         var q = QueryRe.Match(_query.Trim());
         if (!q.Success) throw new InvalidOperationException("Invalid query: " + _query);
@@ -32,7 +32,7 @@ public sealed class ManagementObjectSearcher : IDisposable
         var conditions = q.Groups["where"].Success
             ? Regex.Split(q.Groups["where"].Value.Trim(), @"\s+AND\s+", RegexOptions.IgnoreCase)
             : Array.Empty<string>();
-        var result = new List<ManagementObject>();
+        var result = new ManagementObjectCollection();
         foreach (var row in rows.EnumerateArray())
         {
             var o = new ManagementObject(row.EnumerateObject().ToDictionary(
@@ -75,11 +75,18 @@ public sealed class ManagementObjectSearcher : IDisposable
     };
 }
 
-public sealed class ManagementObject
+public sealed class ManagementObjectCollection : List<ManagementObject>, IDisposable
+{
+    public void Dispose() { }
+}
+
+public sealed class ManagementObject : IDisposable
 {
     private readonly Dictionary<string, object?> _properties;
 
     internal ManagementObject(Dictionary<string, object?> properties) => _properties = properties;
 
     public object? this[string propertyName] => _properties.GetValueOrDefault(propertyName);
+
+    public void Dispose() { }
 }
